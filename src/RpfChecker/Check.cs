@@ -77,8 +77,7 @@ namespace RpfChecker
                 return false;
             }
 
-            // Only entries that pass the version check are totalled here; subclasses call
-            // ColateInfo themselves.
+            // Each entry that passes the version check is totalled here, once.
             ColateInfo(info, holder);
 
             return true;
@@ -163,10 +162,8 @@ namespace RpfChecker
             if (bvh_platforms.Contains(platform))
             {
                 String fn = System.IO.Path.GetFileNameWithoutExtension(file_path);
-                String dirname = System.IO.Path.GetDirectoryName(file_path);
-                // No separator is inserted here, unlike the loose check, so matching relies on how
-                // GetDirectoryName and entry paths combine.
-                String bvh_filename = dirname + fn + "." + platform + "bvh";
+                // Built as "path\name", the form the entries are compared in below.
+                String bvh_filename = info.Path + "\\" + fn + "." + platform + "bvh";
                 if (Longopt == "drawdict")
                 {
                     bvh_filename += "d";
@@ -229,10 +226,6 @@ namespace RpfChecker
                 }
             }
 
-            // Called again after the base call, so an entry that passes the version check is
-            // counted twice.
-            ColateInfo(info, holder);
-
             return ret;
         }
     }
@@ -278,9 +271,8 @@ namespace RpfChecker
             if (bvh_platforms.Contains(platform))
             {
                 String fn = System.IO.Path.GetFileNameWithoutExtension(file_path);
-                String dirname = System.IO.Path.GetDirectoryName(file_path);
-                String ft = dirname + fn + "." + platform + "ft";
-                String dr = dirname + fn + "." + platform + "dr";
+                String ft = info.Path + "\\" + fn + "." + platform + "ft";
+                String dr = info.Path + "\\" + fn + "." + platform + "dr";
 
                 bool found_valid = false;
                 // Either companion kind is enough; the scan stops at the first match.
@@ -313,8 +305,6 @@ namespace RpfChecker
                     ret = false;
                 }
             }
-
-            ColateInfo(info, holder);
 
             return ret;
         }

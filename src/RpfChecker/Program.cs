@@ -248,9 +248,8 @@ namespace RpfChecker
             if (options.HasOption("all_threads"))
             {
                 // One core is left free, presumably for the main thread, which services pack
-                // requests. On a single-core machine this gives 0 workers, and nested archives
-                // would then never be checked.
-                maxThreads = System.Environment.ProcessorCount - 1;
+                // requests, but at least one worker is kept for nested archives.
+                maxThreads = Math.Max(1, System.Environment.ProcessorCount - 1);
             }
             else if (options.HasOption("num_threads"))
             {
@@ -421,10 +420,6 @@ namespace RpfChecker
                             Environment.Exit(ret);
                         }
                     }
-
-                    // When nothing threw, the exit code is the number of errors found.
-                    if (0 == ret)
-                        ret = totalErrors;
                 }
                 catch (Exception e)
                 {
@@ -448,6 +443,11 @@ namespace RpfChecker
                 // outstanding checks to complete.
                 checkQueue.CompleteAdding();
                 Task.WhenAll(tasks.ToArray()).Wait();
+
+                // When nothing threw, the exit code is the number of errors found, nested
+                // archives included.
+                if (0 == ret)
+                    ret = totalErrors;
 
                 if (options.HasOption("sizes"))
                 {
