@@ -34,17 +34,6 @@ namespace RSG.Base.Logging
             Write("Error: ", Format(format, args) + ": " + exception.Message);
         }
 
-        internal void Flush()
-        {
-            lock (sync)
-            {
-                if (writer != null)
-                {
-                    writer.Flush();
-                }
-            }
-        }
-
         internal void Close()
         {
             lock (sync)
@@ -105,9 +94,11 @@ namespace RSG.Base.Logging
             return new UniversalLog();
         }
 
+        /// <summary>
+        /// Every line is already written through to the file.
+        /// </summary>
         public static void FlushApplicationLog()
         {
-            ApplicationLog.Flush();
         }
 
         public static void ApplicationShutdown()
