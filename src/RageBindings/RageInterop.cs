@@ -161,8 +161,8 @@ namespace RageBindings
         public InteropTask(System.Action ac): base(ac) {}
 
         /// <summary>
-        /// Any exception thrown by the action is swallowed, so the returned task always completes
-        /// without faulting and callers never see the error.
+        /// Any exception thrown by the action is logged and faults the returned task, so callers
+        /// waiting on it see the error.
         /// </summary>
         public static Task Run(System.Action ac)
         {
@@ -175,9 +175,10 @@ namespace RageBindings
                     Rage.SetAllocator();
                     ac();
                 }
-                catch(System.Exception)
+                catch(System.Exception e)
                 {
-
+                    RSG.Base.Logging.LogFactory.ApplicationLog.ToolException(e, "Task failed");
+                    throw;
                 }
     });
         }

@@ -218,11 +218,11 @@ namespace RpfChecker
                             LogFactory.ApplicationLog.Error("Failed to mount {0}", holder.parent_filename);
                         }
                     }
-                }
 
-                if (!ret)
-                {
-                    LogFactory.ApplicationLog.Error("No BVH for {0}", file_path);
+                    if (!ret)
+                    {
+                        LogFactory.ApplicationLog.Error("No BVH for {0}", file_path);
+                    }
                 }
             }
 

@@ -625,6 +625,9 @@ namespace RpfChecker
                     ph.IncRef();
 
                     String rpfName = packEntry.Path + "/" + packEntry.Name;
+                    // Read now, because packEntry is disposed at the end of this loop, before a
+                    // worker runs the extraction.
+                    string fn = packEntry.Name;
                     lock (ph)
                     {
                         ph.extracted.Add(rpfName);
@@ -652,7 +655,6 @@ namespace RpfChecker
                             // The outer archive's file name is passed down as the parent name so
                             // grep output can show "parent > child". Only one level of nesting is
                             // kept.
-                            string fn = packEntry.Name;
                             using (MemoryStream sms = new MemoryStream(data))
                             {
                                 CheckRpf(sms, fn, options, opts, ph.filename);
@@ -798,6 +800,7 @@ namespace RpfChecker
 
             bool ret = true;
             Packfile pf = new Packfile();
+            PackFileHolder ph = null;
 
             try
             {
@@ -806,7 +809,7 @@ namespace RpfChecker
                     // refCount starts at 1 for this scan, and the DecRef below releases it. The
                     // holder is only added to processing here, so nested archives opened from
                     // streams are never unloaded by ProcessPackRequests.
-                    PackFileHolder ph = new PackFileHolder() { filename = filename, pf = pf, refCount = 1 };
+                    ph = new PackFileHolder() { filename = filename, pf = pf, refCount = 1 };
                     processing.Add(ph);
                     CheckPack(ph, options, opts);
                     lock (ph)
@@ -818,11 +821,25 @@ namespace RpfChecker
                 else
                 {
                     LogFactory.ApplicationLog.Error("Failed to load RPF: {0}", filename);
+                    pf.Dispose();
                     ret = false;
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                // The error counts, and the scan's reference is released so that
+                // ProcessPackRequests can retire the holder.
+                LogFactory.ApplicationLog.ToolException(e, "Error reading RPF: {0}", filename);
+                Interlocked.Increment(ref totalErrors);
+                ret = false;
+                if (null != ph)
+                {
+                    ph.DecRef();
+                }
+                else
+                {
+                    pf.Dispose();
+                }
             }
 
             Interlocked.Increment(ref processed);
@@ -851,6 +868,7 @@ namespace RpfChecker
             else
             {
                 LogFactory.ApplicationLog.Error("Failed to load RPF: {0}", filename);
+                pf.Dispose();
                 ret = false;
             }
             Interlocked.Increment(ref processed);

@@ -97,6 +97,10 @@ namespace RpfChecker.Tests
                 ("models/nobvh.zdr", Resource(165, 1)), ("root.ytd", Resource(12)), ("root2.ytd", Resource(11)),
                 ("a.ydr", Resource(165)), ("sub/inner.rpf", inner)));
             File.WriteAllBytes(Path.Combine(packs, "broken.rpf"), Encoding.ASCII.GetBytes("not an archive"));
+            // The first entry's compressed data starts with an invalid deflate block.
+            byte[] corrupt = Archive(("x.ytd", Resource(13)));
+            corrupt[30 + BitConverter.ToUInt16(corrupt, 26) + BitConverter.ToUInt16(corrupt, 28)] = 0xFF;
+            File.WriteAllBytes(Path.Combine(packs, "corrupt.rpf"), corrupt);
             // Blank lines give empty patterns, which must drop nothing.
             File.WriteAllText(Path.Combine(dir, "ignore.txt"), "*skip*\n\n\n");
 
@@ -154,6 +158,7 @@ namespace RpfChecker.Tests
             // Companions in a folder of the archive are found.
             Assert.DoesNotContain(run.Lines, l => l.Contains("car.zdr)") || l.Contains("car.zbvh)"));
             Assert.Contains("Error: Failed to load RPF: " + run.Pack("broken.rpf"), run.Lines);
+            Assert.Contains(run.Lines, l => l.StartsWith("Error: Error reading RPF: " + run.Pack("corrupt.rpf") + ": "));
         }
 
         [Fact]
@@ -202,8 +207,8 @@ namespace RpfChecker.Tests
         public void ExitCodeCountsEveryErrorNestedOnesIncluded()
         {
             // Loose: old.ytd, car.zdr, lonely.zbvh; main.rpf: txd (root.ytd and root2.ytd count
-            // once), drawable; inner.rpf: txd.
-            Assert.Equal(6, run.ExitCode);
+            // once), drawable; inner.rpf: txd; corrupt.rpf.
+            Assert.Equal(7, run.ExitCode);
         }
     }
 
