@@ -93,15 +93,15 @@ namespace RpfChecker
                 {
                     // Entries in a nested archive are totalled under the outer archive, so its
                     // count covers everything inside it.
-                    String str = (holder.parent_filename == null ? holder.filename : holder.parent_filename);
+                    String rpf_filename = (holder.parent_filename == null ? holder.filename : holder.parent_filename);
 
-                    if (!rpfsizes.ContainsKey(str))
+                    if (!rpfsizes.ContainsKey(rpf_filename))
                     {
-                        rpfsizes[str] = new Info();
+                        rpfsizes[rpf_filename] = new Info();
                     }
 
-                    rpfsizes[str].size += info.ConsumedSize;
-                    ++rpfsizes[str].number;
+                    rpfsizes[rpf_filename].size += info.ConsumedSize;
+                    ++rpfsizes[rpf_filename].number;
                 }
             }
         }

@@ -655,9 +655,9 @@ namespace RpfChecker
                             // The outer archive's file name is passed down as the parent name so
                             // grep output can show "parent > child". Only one level of nesting is
                             // kept.
-                            using (MemoryStream sms = new MemoryStream(data))
+                            using (MemoryStream stream = new MemoryStream(data))
                             {
-                                CheckRpf(sms, fn, options, opts, ph.filename);
+                                CheckRpf(stream, fn, options, opts, ph.filename);
                             }
                         }
                         else
