@@ -108,7 +108,7 @@ namespace RpfChecker
                 return "0" + suffix[0];
             int place = Convert.ToInt32(Math.Floor(Math.Log(byteCount, 1024)));
             double num = Math.Round(byteCount / Math.Pow(1024, place), 1);
-            return (num).ToString() + suffix[place];
+            return num.ToString() + suffix[place];
         }
 
 
@@ -529,7 +529,7 @@ namespace RpfChecker
         {
             if (!RageResource.Packed.IsLoaded(in_filename))
             {
-                // If don't don't know who is calling this we might be mixing up the main thread
+                // If we don't know who is calling this we might be mixing up the main thread
                 // and the worker threads and get spurious results.
                 if (mainthread_id == Thread.CurrentThread.ManagedThreadId)
                 {
@@ -572,7 +572,7 @@ namespace RpfChecker
         {
             if (RageResource.Packed.IsLoaded(in_filename))
             {
-                // If don't don't know who is calling this we might be mixing up the main thread
+                // If we don't know who is calling this we might be mixing up the main thread
                 // and the worker threads and get spurious results.
                 if (mainthread_id == Thread.CurrentThread.ManagedThreadId)
                 {
